@@ -6,7 +6,8 @@ namespace cydetra.installbuilder.Core.Interfaces;
 public interface IVelopackService
 {
     /// <summary>
-    /// Returns a flag, a message and optional tool log output.
+    /// Returns a flag, the path of the produced setup exe (empty when none) and the tool's log
+    /// output.
     /// </summary>
-    Task<(bool Succeeded, string Message, string? LogOutput)> PackAsync(string? vpkPath, string packId, string version, string title, string authors, string mainExe, string packDir, string outputDir, CancellationToken cancellationToken);
+    Task<(bool Succeeded, string InstallerPath, string Log)> PackAsync(string? vpkPath, string packId, string version, string title, string authors, string mainExe, string packDir, string outputDir, CancellationToken cancellationToken);
 }

@@ -1,6 +1,6 @@
 namespace cydetra.installbuilder.Core.Models;
 
-public sealed class AppSettings
+public sealed partial class AppSettings
 {
     /// <summary>
     /// Relative by default, so where it resolves depends on the working directory used when paths
@@ -13,11 +13,6 @@ public sealed class AppSettings
     /// </summary>
     public string? SigningCertificateThumbprint { get; set; }
     public string? SignToolPath { get; set; }
-    /// <summary>
-    /// Nullable path to the vpk tool; it is passed unchanged to the nullable vpkPath argument of
-    /// the Velopack pack call.
-    /// </summary>
-    public string? VpkPath { get; set; }
     public bool DefaultIncludeSymbols { get; set; }
     public bool DefaultCreateCustomInstaller { get; set; }
     public bool DefaultEnableCodeSigning { get; set; }

@@ -4,7 +4,7 @@ namespace cydetra.installbuilder.Core.Models;
 /// The colour defaults here must match the upgrade targets in JsonSettingsStore, or upgraded and
 /// fresh settings would differ.
 /// </summary>
-public sealed class AppSettings
+public sealed partial class AppSettings
 {
     public string DefaultOutputPath { get; set; } = "";
     /// <summary>

@@ -4,7 +4,7 @@ namespace cydetra.installbuilder.Core.Models;
 /// Keeps the two checksums beside the artifact paths, so the values can be matched against the
 /// files later.
 /// </summary>
-public sealed class BuildLog
+public sealed partial class BuildLog
 {
     public Guid Id { get; set; } = Guid.NewGuid();
     public Guid ProjectId { get; set; }

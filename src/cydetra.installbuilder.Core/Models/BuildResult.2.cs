@@ -14,16 +14,12 @@ public enum BuildStepState
     Failed
 }
 
-public sealed class BuildResult
+public sealed partial class BuildResult
 {
     /// <summary>
     /// BuildResultKind is declared in another file of this namespace.
     /// </summary>
     public BuildResultKind Kind { get; init; }
-
-    public bool Succeeded { get; init; }
-
-    public string Message { get; init; } = "";
 
     /// <summary>
     /// Defaults to empty lists rather than null, so readers can enumerate results without null

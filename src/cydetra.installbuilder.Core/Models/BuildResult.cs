@@ -3,7 +3,7 @@ namespace cydetra.installbuilder.Core.Models;
 /// <summary>
 /// Init-only values are fixed once the result object is created.
 /// </summary>
-public sealed class BuildResult
+public sealed partial class BuildResult
 {
     public bool Succeeded { get; init; }
     public string Message { get; init; } = "";

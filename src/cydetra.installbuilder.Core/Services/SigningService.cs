@@ -14,7 +14,7 @@ public sealed class SigningService : ISigningService
     /// Files that do not exist are silently skipped; the first file that no method can sign aborts
     /// the batch, leaving earlier files signed.
     /// </summary>
-    public async Task<(bool Succeeded, string Log)> SignFilesAsync(string certificateThumbprint, IReadOnlyList<string> filePaths, CancellationToken cancellationToken)
+    public async Task<(bool Succeeded, string Message)> SignFilesAsync(string certificateThumbprint, IReadOnlyList<string> filePaths, CancellationToken cancellationToken)
     {
         if (string.IsNullOrWhiteSpace(certificateThumbprint))
         {
