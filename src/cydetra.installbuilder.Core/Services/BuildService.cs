@@ -334,7 +334,7 @@ public sealed class BuildService : IBuildService
             AppName = project.Name,
             Version = project.Version,
             Publisher = settings.DefaultCompany,
-            MainExe = runtimeMainExe,
+            MainExe = Path.GetFileName(runtimeMainExe),
             DefaultInstallDir = @"{ProgramFiles}\ExampleVendor\{AppName}",
             DefaultInstallScope = "AllUsers",
             PayloadZip = Path.GetFileName(payloadZip),
