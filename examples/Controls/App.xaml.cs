@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace Controls;
+
+public partial class App : Application
+{
+}
