@@ -22,8 +22,6 @@ public sealed class UninstallViewModel : ObservableObject
         StatusMessage = "Klicken Sie auf \"Deinstallieren\", um den Vorgang zu starten.";
     }
 
-    public string AppName => _appName;
-
     public string TitleText => $"{_appName} deinstallieren";
 
     public string DescriptionText => $"{_appName} wird mit allen Dateien, Verknüpfungen und dem Eintrag in der Programmliste von diesem Computer entfernt.";
