@@ -1,5 +1,4 @@
 using System.Collections;
-using System.Collections.Generic;
 using System.ComponentModel;
 using System.Windows;
 using System.Windows.Controls;
@@ -217,7 +216,7 @@ namespace cydetra.Controls.MainMenu
 
             IsMenuActive = true;
             FocusedItem = item;
-            MenuInteraction.OpenExclusive(item, Roots());
+            MenuInteraction.OpenExclusive(item, MenuItemView.EnumerateRoots(ItemsSource));
         }
 
         /// <summary>
@@ -225,7 +224,7 @@ namespace cydetra.Controls.MainMenu
         /// </summary>
         public void DeactivateMenu()
         {
-            MenuInteraction.CloseAll(Roots());
+            MenuInteraction.CloseAll(MenuItemView.EnumerateRoots(ItemsSource));
             FocusedItem = null;
             IsMenuActive = false;
         }
@@ -233,17 +232,6 @@ namespace cydetra.Controls.MainMenu
         #endregion
 
         #region Helpers
-
-        private List<MenuItem> Roots()
-        {
-            var roots = new List<MenuItem>();
-            if (ItemsSource == null) return roots;
-            foreach (var o in ItemsSource)
-            {
-                if (o is MenuItem mi) roots.Add(mi);
-            }
-            return roots;
-        }
 
         /// <summary>
         /// A click elsewhere in the window, or leaving the window, closes an active menu. Mouse

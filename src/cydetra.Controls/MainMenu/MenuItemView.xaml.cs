@@ -396,7 +396,7 @@ namespace cydetra.Controls.MainMenu
         /// <summary>
         /// Materializes top-level roots into a concrete list without LINQ.
         /// </summary>
-        private static List<MenuItem> EnumerateRoots(System.Collections.IEnumerable src)
+        internal static List<MenuItem> EnumerateRoots(System.Collections.IEnumerable src)
         {
             // Non-MenuItem entries in the source are skipped; a null source gives an empty list.
             var list = new List<MenuItem>();
