@@ -294,14 +294,8 @@ public sealed class InstallerViewModel : ObservableObject
         {
             InstallForAllUsers = false;
         }
-        if (request.CreateDesktopShortcut)
-        {
-            CreateDesktopShortcut = true;
-        }
-        if (request.CreateStartMenuShortcut)
-        {
-            CreateStartMenuShortcut = true;
-        }
+        CreateDesktopShortcut = request.CreateDesktopShortcut;
+        CreateStartMenuShortcut = request.CreateStartMenuShortcut;
     }
 
     /// <summary>

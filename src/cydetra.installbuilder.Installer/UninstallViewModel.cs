@@ -67,6 +67,12 @@ public sealed class UninstallViewModel : ObservableObject
             StatusMessage = succeeded
                 ? "Deinstallation abgeschlossen."
                 : "Deinstallation fehlgeschlagen.";
+            if (succeeded)
+            {
+                // The scheduled deletion of the install folder waits about a second for this
+                // process, which may run from inside that folder, to exit.
+                Application.Current.Shutdown();
+            }
         }
         finally
         {
