@@ -103,7 +103,6 @@ namespace cydetra.Controls.CydetraWindowNS
             MaximizeToolTip = "Maximieren/Wiederherstellen";
             CloseToolTip = "Schließen";
             RightLogoToolTip = "Öffnen";
-            OpenRightLogoOnClick = true;
 
             // Dragging and the window state link are hooked up only on Loaded, because only then
             // is the header inside a window that TryGetOwningWindow can find.
