@@ -5,7 +5,8 @@ namespace cydetra.installbuilder.Installer;
 
 /// <summary>
 /// Drives the uninstall window: runs InstallerUninstall off the UI thread and lists its progress
-/// messages as they come, then the outcome.
+/// messages as they come; after a successful uninstall the program exits, after a failed one the
+/// window stays open with the outcome.
 /// </summary>
 public sealed class UninstallViewModel : ObservableObject
 {
@@ -64,15 +65,14 @@ public sealed class UninstallViewModel : ObservableObject
             // Progress<T> posts each message back to the UI thread in the order it was reported.
             IProgress<string> progress = new Progress<string>(message => Messages.Add(message));
             var succeeded = await Task.Run(() => InstallerUninstall.Uninstall(_appName, progress.Report));
-            StatusMessage = succeeded
-                ? "Deinstallation abgeschlossen."
-                : "Deinstallation fehlgeschlagen.";
             if (succeeded)
             {
                 // The scheduled deletion of the install folder waits about a second for this
                 // process, which may run from inside that folder, to exit.
                 Application.Current.Shutdown();
+                return;
             }
+            StatusMessage = "Deinstallation fehlgeschlagen.";
         }
         finally
         {
