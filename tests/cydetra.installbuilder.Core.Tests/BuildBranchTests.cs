@@ -78,13 +78,7 @@ public class BuildBranchTests
     [Fact]
     public async Task SigningAndInstaller_AddNumberedSteps()
     {
-        var root = TestSupport.NewTempDirectory();
-        var publishDir = Path.Combine(root, "publish");
-        Directory.CreateDirectory(publishDir);
-        File.WriteAllText(Path.Combine(publishDir, "App.exe"), "app");
-        var stub = Path.Combine(root, "stub", "Stub.exe");
-        Directory.CreateDirectory(Path.GetDirectoryName(stub)!);
-        File.WriteAllText(stub, "stub");
+        var (root, publishDir, stub) = CreatePublishFolderAndStub();
         var signing = new AcceptingSigningService();
         var runner = new RecordingProcessRunner();
         var service = new BuildService(new FixedPublishService(publishDir), new ZipService(), new HashService(), new VelopackService(runner), runner, signing);
@@ -112,6 +106,39 @@ public class BuildBranchTests
         Assert.Equal("App.exe", ReadEmbeddedMainExe(result.SetupExePath));
     }
 
+    [Fact]
+    public async Task WizardInstaller_WhoseBundlingFails_IsNotReportedAsCreated()
+    {
+        var (root, publishDir, stub) = CreatePublishFolderAndStub();
+        // Something else holds the new setup exe open, as a virus scanner may, so the payload
+        // cannot be appended to it.
+        using var zipService = new SetupLockingZipService(Path.Combine(root, "installer", "SampleApp-Setup.exe"));
+        var runner = new RecordingProcessRunner();
+        var service = new BuildService(new FixedPublishService(publishDir), zipService, new HashService(), new VelopackService(runner), runner, new AcceptingSigningService());
+        var project = TestSupport.SampleProject(root);
+        project.CreateCustomInstaller = true;
+        project.PublishMode = "SingleFileFrameworkDependent";
+
+        var result = await service.BuildAsync(project, new AppSettings { InstallerStubPath = stub }, CancellationToken.None);
+
+        Assert.Contains("Bundle failed", result.RawLog);
+        Assert.Contains("Wizard installer failed", result.Message);
+        Assert.Equal(string.Empty, result.SetupExePath);
+        Assert.Equal(string.Empty, result.SetupSha256);
+    }
+
+    private static (string Root, string PublishDir, string Stub) CreatePublishFolderAndStub()
+    {
+        var root = TestSupport.NewTempDirectory();
+        var publishDir = Path.Combine(root, "publish");
+        Directory.CreateDirectory(publishDir);
+        File.WriteAllText(Path.Combine(publishDir, "App.exe"), "app");
+        var stub = Path.Combine(root, "stub", "Stub.exe");
+        Directory.CreateDirectory(Path.GetDirectoryName(stub)!);
+        File.WriteAllText(stub, "stub");
+        return (root, publishDir, stub);
+    }
+
     private static string? ReadEmbeddedMainExe(string setupExe)
     {
         // Publish mode "None" leaves installer.json as a loose file beside the setup exe.
@@ -127,6 +154,26 @@ public class BuildBranchTests
 
         public Task<PublishResult> PublishAsync(InstallerProject project, AppSettings settings, CancellationToken cancellationToken)
             => Task.FromResult(new PublishResult { Succeeded = true, PublishDirectory = _publishDirectory, LogOutput = "published" });
+    }
+
+    /// <summary>
+    /// Makes the payload ZIP for real, then opens the setup exe without sharing until disposed.
+    /// </summary>
+    private sealed class SetupLockingZipService : IZipService, IDisposable
+    {
+        private readonly string _setupExe;
+        private FileStream? _lock;
+
+        public SetupLockingZipService(string setupExe) => _setupExe = setupExe;
+
+        public string CreateZip(string sourceDirectory, string destinationDirectory, string zipName)
+        {
+            var zipPath = new ZipService().CreateZip(sourceDirectory, destinationDirectory, zipName);
+            _lock = new FileStream(_setupExe, FileMode.Open, FileAccess.Read, FileShare.None);
+            return zipPath;
+        }
+
+        public void Dispose() => _lock?.Dispose();
     }
 
     private sealed class AcceptingSigningService : ISigningService

@@ -357,8 +357,12 @@ public sealed class BuildService : IBuildService
         // the setup exe instead of being embedded.
         if (!string.Equals(mode, "None", StringComparison.OrdinalIgnoreCase))
         {
-            var bundleLog = BundleInstaller(setupExe, installerDir, payloadZip, configPath, eulaFileName, logoFileName);
+            var (bundled, bundleLog) = BundleInstaller(setupExe, installerDir, payloadZip, configPath, eulaFileName, logoFileName);
             output += Environment.NewLine + bundleLog;
+            if (!bundled)
+            {
+                return (false, string.Empty, output);
+            }
         }
 
         // Signing comes after bundling so the signature covers the exe including the appended
@@ -620,13 +624,13 @@ public sealed class BuildService : IBuildService
     /// marker at the end and walk back using the lengths. E.g. payload 1000 and config 200 bytes
     /// with no EULA or logo add 1200 + 40 bytes.
     /// </summary>
-    private static string BundleInstaller(string setupExe, string installerDir, string payloadZip, string configPath, string eulaFileName, string logoFileName)
+    private static (bool Success, string Log) BundleInstaller(string setupExe, string installerDir, string payloadZip, string configPath, string eulaFileName, string logoFileName)
     {
         try
         {
             if (!File.Exists(setupExe) || !File.Exists(payloadZip) || !File.Exists(configPath))
             {
-                return "Bundle: missing setup/config/payload file.";
+                return (false, "Bundle: missing setup/config/payload file.");
             }
 
             var payload = File.ReadAllBytes(payloadZip);
@@ -653,6 +657,7 @@ public sealed class BuildService : IBuildService
             writer.Write((long)eula.Length);
             writer.Write((long)logo.Length);
             writer.Write(magic);
+            writer.Flush();
 
             // The files are now embedded in the setup exe; keep only the exe as single deliverable.
             File.Delete(payloadZip);
@@ -669,13 +674,12 @@ public sealed class BuildService : IBuildService
                 File.Delete(logoPath);
             }
 
-            return "Bundle: embedded payload in setup exe.";
+            return (true, "Bundle: embedded payload in setup exe.");
         }
         catch (Exception exception)
         {
-            // Any exception is returned as log text only; the caller does not treat it as a failed
-            // installer.
-            return "Bundle failed: " + exception.Message;
+            // Any exception fails the installer; its message goes to the log.
+            return (false, "Bundle failed: " + exception.Message);
         }
     }
 

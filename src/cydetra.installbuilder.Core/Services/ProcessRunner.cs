@@ -26,12 +26,16 @@ public sealed class ProcessRunner : IProcessRunner
         using var process = new Process { StartInfo = psi };
         var outputBuilder = new StringBuilder();
 
-        // A null Data marks end of stream and is skipped so no blank trailing line is appended.
+        // A null Data marks end of stream and is skipped so no blank trailing line is appended. Both
+        // handlers run on their own threads, so each append takes the builder's lock.
         process.OutputDataReceived += (_, e) =>
         {
             if (e.Data is not null)
             {
-                outputBuilder.AppendLine(e.Data);
+                lock (outputBuilder)
+                {
+                    outputBuilder.AppendLine(e.Data);
+                }
             }
         };
 
@@ -39,7 +43,10 @@ public sealed class ProcessRunner : IProcessRunner
         {
             if (e.Data is not null)
             {
-                outputBuilder.AppendLine(e.Data);
+                lock (outputBuilder)
+                {
+                    outputBuilder.AppendLine(e.Data);
+                }
             }
         };
 
