@@ -43,7 +43,7 @@ public static class InstallerUninstall
         }
 
         progress?.Invoke("Entferne Verknüpfungen...");
-        RemoveShortcuts(appName);
+        RemoveShortcuts(appName, allUsers);
 
         progress?.Invoke("Entferne Registry-Eintrag...");
         InstallerRegistry.RemoveUninstall(appName, allUsers);
@@ -96,14 +96,19 @@ public static class InstallerUninstall
         return allUsers && !IsAdministrator();
     }
 
-    private static void RemoveShortcuts(string appName)
+    /// <summary>
+    /// Looks where the install put the shortcuts: the public folders for all users, under the
+    /// sanitised app name.
+    /// </summary>
+    private static void RemoveShortcuts(string appName, bool allUsers)
     {
-        var desktop = Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory);
-        TryDelete(Path.Combine(desktop, $"{appName}.lnk"));
+        var name = InstallerViewModel.ToSafeFileName(appName);
+        var desktop = Environment.GetFolderPath(allUsers ? Environment.SpecialFolder.CommonDesktopDirectory : Environment.SpecialFolder.DesktopDirectory);
+        TryDelete(Path.Combine(desktop, $"{name}.lnk"));
 
-        var programs = Environment.GetFolderPath(Environment.SpecialFolder.Programs);
-        TryDelete(Path.Combine(programs, appName, $"{appName}.lnk"));
-        var folder = Path.Combine(programs, appName);
+        var programs = Environment.GetFolderPath(allUsers ? Environment.SpecialFolder.CommonPrograms : Environment.SpecialFolder.Programs);
+        TryDelete(Path.Combine(programs, name, $"{name}.lnk"));
+        var folder = Path.Combine(programs, name);
         // The Start menu folder is removed only when empty, so other entries are left alone.
         if (Directory.Exists(folder) && !Directory.EnumerateFileSystemEntries(folder).Any())
         {

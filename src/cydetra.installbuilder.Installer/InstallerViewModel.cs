@@ -609,15 +609,17 @@ public sealed class InstallerViewModel : ObservableObject
                 {
                     throw new FileNotFoundException("Main executable not found.", exePath);
                 }
+                // An all-users install puts its shortcuts into the public desktop and Start Menu,
+                // so every user gets them.
                 if (CreateDesktopShortcut)
                 {
-                    CreateShortcut(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), exePath);
+                    CreateShortcut(Environment.GetFolderPath(InstallForAllUsers ? Environment.SpecialFolder.CommonDesktopDirectory : Environment.SpecialFolder.DesktopDirectory), exePath);
                 }
                 if (CreateStartMenuShortcut)
                 {
-                    // The Start Menu folder is named after AppName without sanitising, whereas the
-                    // uninstaller name is sanitised.
-                    var startMenuFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Programs), _config.AppName);
+                    // The Start Menu folder is named after AppName sanitised, as the uninstaller
+                    // name is.
+                    var startMenuFolder = Path.Combine(Environment.GetFolderPath(InstallForAllUsers ? Environment.SpecialFolder.CommonPrograms : Environment.SpecialFolder.Programs), ToSafeFileName(_config.AppName));
                     Directory.CreateDirectory(startMenuFolder);
                     CreateShortcut(startMenuFolder, exePath);
                 }
@@ -737,7 +739,7 @@ public sealed class InstallerViewModel : ObservableObject
         return destinationExe;
     }
 
-    private static string ToSafeFileName(string name)
+    internal static string ToSafeFileName(string name)
     {
         var invalid = Path.GetInvalidFileNameChars();
         var sanitized = new string(name.Select(ch => invalid.Contains(ch) ? '-' : ch).ToArray());
@@ -758,7 +760,7 @@ public sealed class InstallerViewModel : ObservableObject
 
     private void CreateShortcut(string folder, string targetExe)
     {
-        var shortcutPath = Path.Combine(folder, _config.AppName + ".lnk");
+        var shortcutPath = Path.Combine(folder, ToSafeFileName(_config.AppName) + ".lnk");
         // The shell COM object is used through late binding, so no interop assembly is referenced.
         var shellType = Type.GetTypeFromProgID("WScript.Shell");
         if (shellType == null)
