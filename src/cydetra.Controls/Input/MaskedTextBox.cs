@@ -51,6 +51,7 @@ namespace cydetra.Controls.Input
 
             PreviewTextInput += OnPreviewTextInput;
             DataObject.AddPastingHandler(this, OnPaste);
+            CommandManager.AddPreviewExecutedHandler(this, OnPreviewCommandExecuted);
         }
 
         #endregion
@@ -313,6 +314,19 @@ namespace cydetra.Controls.Input
             HandleBackspace(e);
         }
 
+        /// <summary>
+        /// With a mask, Cut copies the selection and leaves the text as it is: the base TextBox
+        /// would remove the selected characters from Text alone, out of step with RawText.
+        /// </summary>
+        private void OnPreviewCommandExecuted(object sender, ExecutedRoutedEventArgs e)
+        {
+            if (e.Command != ApplicationCommands.Cut || _tokens.Count == 0)
+                return;
+
+            Copy();
+            e.Handled = true;
+        }
+
         private void OnPaste(object sender, DataObjectPastingEventArgs e)
         {
             // Paste is cancelled when there is no text, and also after a handled paste, so the
@@ -359,8 +373,8 @@ namespace cydetra.Controls.Input
         #region Работа с буфером и отображением
 
         /// <summary>
-        /// Считываем raw-строку пользователя, прогоняем её через токены маски
-        /// с учётом обязательных/необязательных ячеек и
+        /// Считываем raw-строку пользователя, раскладываем её по ячейкам ввода
+        /// в порядке маски и
         /// генерируем итоговый Text (с литералами и плейсхолдерами "_").
         /// </summary>
         private void ApplyRawTextToBuffer(string raw)
@@ -377,19 +391,16 @@ namespace cydetra.Controls.Input
             if (raw == null)
                 raw = string.Empty;
 
-            // Сначала строим список индексов для обязательных и необязательных ячеек
-            var requiredIndices = new List<int>();
-            var optionalIndices = new List<int>();
+            // Input cells, required and optional alike, in the order of the mask, so that each raw
+            // character keeps its position.
+            var inputIndices = new List<int>();
 
             for (int i = 0; i < _tokens.Count; i++)
             {
                 if (_tokens[i].IsLiteral)
                     continue;
 
-                if (_tokens[i].IsRequired)
-                    requiredIndices.Add(i);
-                else
-                    optionalIndices.Add(i);
+                inputIndices.Add(i);
             }
 
             // Сбрасываем все ячейки: литералы + плейсхолдеры
@@ -403,30 +414,15 @@ namespace cydetra.Controls.Input
 
             int inputIndex = 0;
 
-            // Первым заполняем обязательные ячейки — их нельзя пропустить
-            int requiredSlotsToFill = Math.Min(raw.Length, requiredIndices.Count);
-            for (int j = 0; j < requiredSlotsToFill; j++, inputIndex++)
+            int slotsToFill = Math.Min(raw.Length, inputIndices.Count);
+            for (int j = 0; j < slotsToFill; j++, inputIndex++)
             {
                 char ch = raw[inputIndex];
-                int tokenIndex = requiredIndices[j];
+                int tokenIndex = inputIndices[j];
                 var token = _tokens[tokenIndex];
 
                 // A character the cell rejects still uses up one raw character, but it shows as
                 // "_".
-                if (token.Validator == null || token.Validator(ch))
-                    _buffer[tokenIndex] = ch;
-                else
-                    _buffer[tokenIndex] = '_';
-            }
-
-            // Потом заполняем необязательные ячейки
-            int optionalSlotsToFill = Math.Min(raw.Length - inputIndex, optionalIndices.Count);
-            for (int j = 0; j < optionalSlotsToFill; j++, inputIndex++)
-            {
-                char ch = raw[inputIndex];
-                int tokenIndex = optionalIndices[j];
-                var token = _tokens[tokenIndex];
-
                 if (token.Validator == null || token.Validator(ch))
                     _buffer[tokenIndex] = ch;
                 else

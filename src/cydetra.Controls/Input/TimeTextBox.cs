@@ -72,13 +72,17 @@ namespace cydetra.Controls.Input
             if (ctl._isInternalUpdate)
                 return;
 
-            // The text is set without going through parsing, and HasInputError is left as it is.
+            // The text is set without going through parsing. A value from outside replaces any
+            // invalid input, so the error is cleared, and one outside MinTime/MaxTime is then
+            // clamped or cleared with an error, as when the bounds change.
             ctl._isInternalUpdate = true;
             if (e.NewValue is TimeSpan t)
                 ctl.Text = t.ToString(@"hh\:mm");
             else
                 ctl.Text = "__:__";
+            ctl.HasInputError = false;
             ctl._isInternalUpdate = false;
+            ctl.EnsureSelectedTimeInRange();
         }
 
         // Границы
