@@ -108,14 +108,20 @@ namespace cydetra.Controls.CydetraWindowNS
             // is the header inside a window that TryGetOwningWindow can find.
             Loaded += (_, _) =>
             {
-                // Verschieben des Fensters erlauben
+                // Verschieben des Fensters erlauben. Removed first, so a repeated Loaded event
+                // does not attach it twice.
+                PreviewMouseLeftButtonDown -= OnPreviewMouseLeftButtonDown;
                 PreviewMouseLeftButtonDown += OnPreviewMouseLeftButtonDown;
 
                 var wnd = TryGetOwningWindow();
                 if (wnd != null)
                 {
-                    // A new handler is added on every Loaded event, and none is ever removed.
-                    wnd.StateChanged += (_, _) => { UpdateMaximizeGlyph(); };
+                    // The handler is taken off the window it was added to before, so each Loaded
+                    // event leaves exactly one, on the current window.
+                    if (_stateChangedWindow != null)
+                        _stateChangedWindow.StateChanged -= OnOwningWindowStateChanged;
+                    _stateChangedWindow = wnd;
+                    wnd.StateChanged += OnOwningWindowStateChanged;
                     UpdateMaximizeGlyph();
                     UpdateButtonVisibility();
                 }
@@ -151,6 +157,10 @@ namespace cydetra.Controls.CydetraWindowNS
         }
 
         private Window TryGetOwningWindow() => Window.GetWindow(this);
+
+        private Window _stateChangedWindow;
+
+        private void OnOwningWindowStateChanged(object sender, EventArgs e) => UpdateMaximizeGlyph();
 
         // setzt die Sichtbarkeit der Aktions-Buttons abhängig von ResizeMode
         private void UpdateButtonVisibility()
@@ -261,11 +271,15 @@ namespace cydetra.Controls.CydetraWindowNS
             // pixels on an axis, so a plain click on a maximized header does not restore it.
             if (Math.Abs(diff.X) > 2 || Math.Abs(diff.Y) > 2)
             {
-                // Fenster wiederherstellen
+                // Fenster wiederherstellen. PointToScreen gives device pixels, while Left and Top
+                // are device-independent units, so the point is converted first.
                 Point screenPoint = PointToScreen(currentPosition);
+                var fromDevice = PresentationSource.FromVisual(this)?.CompositionTarget?.TransformFromDevice ?? Matrix.Identity;
+                screenPoint = fromDevice.Transform(screenPoint);
 
-                // Prozentual die horizontale Position berechnen
-                double pointerPercent = screenPoint.X / SystemParameters.PrimaryScreenWidth;
+                // Prozentual die horizontale Position berechnen: the pointer's share of the
+                // maximized window's width, on whichever monitor it is.
+                double pointerPercent = e.GetPosition(wnd).X / wnd.ActualWidth;
 
                 // Zuerst Fenster wiederherstellen
                 wnd.WindowState = WindowState.Normal;

@@ -8,7 +8,7 @@ namespace cydetra.Controls.MainMenu
         /// Also treats geometry with empty render bounds as empty, so a parsed path that draws
         /// nothing reserves no icon slot.
         /// </summary>
-        public static bool IsEmpty(this Geometry geometry)
+        public static bool DrawsNothing(this Geometry geometry)
             => geometry == null || geometry == Geometry.Empty || geometry.GetRenderBounds(new Pen(Brushes.Transparent, 0)).IsEmpty;
     }
 }

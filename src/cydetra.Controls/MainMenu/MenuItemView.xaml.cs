@@ -252,7 +252,7 @@ namespace cydetra.Controls.MainMenu
             {
                 IconGeometry = geo;
                 // A geometry that draws nothing is kept but flagged as absent.
-                HasIconGeometry = !geo.IsEmpty();
+                HasIconGeometry = !geo.DrawsNothing();
                 HasIconImage = false;
                 return;
             }
@@ -275,7 +275,7 @@ namespace cydetra.Controls.MainMenu
                     // Path parsing is tried before the image URI, so any string that parses as a
                     // non-empty path is never loaded as an image.
                     var geometryResult = Geometry.Parse(iconString);
-                    if (!geometryResult.IsEmpty())
+                    if (!geometryResult.DrawsNothing())
                     {
                         IconGeometry = geometryResult;
                         HasIconGeometry = true;
@@ -343,10 +343,13 @@ namespace cydetra.Controls.MainMenu
                 return;
             }
 
-            // Collect root items for the host-less fallback
+            // Collect root items; without a host, the top item of this item's own tree
+            var top = Item;
+            while (top.Parent != null)
+                top = top.Parent;
             var roots = host != null
                 ? EnumerateRoots(host.ItemsSource)
-                : new List<MenuItem>();
+                : new List<MenuItem> { top };
 
             if (!Item.HasChildren)
             {

@@ -28,7 +28,7 @@ namespace cydetra.Controls.MainMenu.Converters
             var geo = values[0] as Geometry;
             var img = values[1] as ImageSource;
 
-            bool hasGeo = geo != null && geo != Geometry.Empty && !geo.IsEmpty();
+            bool hasGeo = geo != null && geo != Geometry.Empty && !geo.DrawsNothing();
             bool hasImg = img != null;
 
             return (hasGeo || hasImg) ? new Thickness(0, 0, 8, 0) : new Thickness(0);

@@ -26,7 +26,7 @@ namespace cydetra.Controls.MainMenu.Converters
             var geo = values[0] as Geometry;
             var img = values[1] as ImageSource;
 
-            bool hasGeo = geo != null && geo != Geometry.Empty && !geo.IsEmpty();
+            bool hasGeo = geo != null && geo != Geometry.Empty && !geo.DrawsNothing();
             bool hasImg = img != null;
 
             // An 18px slot plus the 8px margin gives 26px before the header text when an icon
