@@ -24,32 +24,32 @@ public static class InstallerRegistry
         // All-users installs go to HKLM, which needs administrator rights; per-user installs go to
         // HKCU.
         using var baseKey = allUsers ? Registry.LocalMachine : Registry.CurrentUser;
-        using var uninstallRoot = baseKey.CreateSubKey($@"{UninstallRoot}\{keyName}");
-        if (uninstallRoot == null)
+        using var appKey = baseKey.CreateSubKey($@"{UninstallRoot}\{keyName}");
+        if (appKey == null)
         {
             return;
         }
 
-        uninstallRoot.SetValue("DisplayName", config.AppName);
-        uninstallRoot.SetValue("DisplayVersion", config.Version ?? string.Empty);
-        uninstallRoot.SetValue("Publisher", config.Publisher ?? string.Empty);
-        uninstallRoot.SetValue("InstallLocation", installDir);
-        uninstallRoot.SetValue("DisplayIcon", Path.Combine(installDir, config.MainExe));
+        appKey.SetValue("DisplayName", config.AppName);
+        appKey.SetValue("DisplayVersion", config.Version ?? string.Empty);
+        appKey.SetValue("Publisher", config.Publisher ?? string.Empty);
+        appKey.SetValue("InstallLocation", installDir);
+        appKey.SetValue("DisplayIcon", Path.Combine(installDir, config.MainExe));
         // These command lines must match the arguments App.OnStartup parses for uninstall.
-        uninstallRoot.SetValue("UninstallString", $"\"{uninstallerExe}\" /uninstall /appname \"{config.AppName}\"");
-        uninstallRoot.SetValue("QuietUninstallString", $"\"{uninstallerExe}\" /uninstall /appname \"{config.AppName}\" /silent");
-        uninstallRoot.SetValue("InstallDate", DateTime.Now.ToString("yyyyMMdd"));
+        appKey.SetValue("UninstallString", $"\"{uninstallerExe}\" /uninstall /appname \"{config.AppName}\"");
+        appKey.SetValue("QuietUninstallString", $"\"{uninstallerExe}\" /uninstall /appname \"{config.AppName}\" /silent");
+        appKey.SetValue("InstallDate", DateTime.Now.ToString("yyyyMMdd"));
 
         var size = GetDirectorySizeKb(installDir);
         if (size > 0)
         {
             // EstimatedSize is in KB, written as a DWORD; skipped when the folder is empty or
             // unreadable.
-            uninstallRoot.SetValue("EstimatedSize", size, RegistryValueKind.DWord);
+            appKey.SetValue("EstimatedSize", size, RegistryValueKind.DWord);
         }
 
-        uninstallRoot.SetValue("NoModify", 1, RegistryValueKind.DWord);
-        uninstallRoot.SetValue("NoRepair", 1, RegistryValueKind.DWord);
+        appKey.SetValue("NoModify", 1, RegistryValueKind.DWord);
+        appKey.SetValue("NoRepair", 1, RegistryValueKind.DWord);
     }
 
     public static string? GetInstallLocation(string appName, out bool allUsers)

@@ -30,10 +30,10 @@ public class AccentColorService
     {
         // The cast truncates rather than rounds; with t between 0 and 1 the result stays within
         // 0–255.
-        byte A(double x) => (byte)x;
+        byte ToByte(double x) => (byte)x;
         return Color.FromArgb(255,
-            A(a.R + (b.R - a.R) * t),
-            A(a.G + (b.G - a.G) * t),
-            A(a.B + (b.B - a.B) * t));
+            ToByte(a.R + (b.R - a.R) * t),
+            ToByte(a.G + (b.G - a.G) * t),
+            ToByte(a.B + (b.B - a.B) * t));
     }
 }

@@ -463,10 +463,10 @@ public sealed class BuildService : IBuildService
             return (false, string.Empty, string.Empty, string.Empty, "Installer stub not found at " + stubExe);
         }
 
-        var parsedStubRuntimeConfigPath = Path.Combine(stubOutput, "cydetra.installbuilder.Installer.runtimeconfig.json");
-        var parsedStubDepsPath = Path.Combine(stubOutput, "cydetra.installbuilder.Installer.deps.json");
+        var builtStubRuntimeConfigPath = Path.Combine(stubOutput, "cydetra.installbuilder.Installer.runtimeconfig.json");
+        var builtStubDepsPath = Path.Combine(stubOutput, "cydetra.installbuilder.Installer.deps.json");
         var log = "Built installer stub from source: " + installerProject + Environment.NewLine + stubLog;
-        return (true, stubExe, parsedStubRuntimeConfigPath, parsedStubDepsPath, log);
+        return (true, stubExe, builtStubRuntimeConfigPath, builtStubDepsPath, log);
     }
 
     /// <summary>

@@ -145,7 +145,7 @@ public sealed class SigningService : ISigningService
     /// </summary>
     private static string BuildPowerShellScript(string thumbprint, string filePath)
     {
-        var pfxPath = EscapePsSingleQuotedLiteral(filePath);
+        var quotedFilePath = EscapePsSingleQuotedLiteral(filePath);
         return string.Join("; ", new[]
         {
             "$ErrorActionPreference='Stop'",
@@ -155,8 +155,8 @@ public sealed class SigningService : ISigningService
             "if (-not $cert) { Write-Error ('Certificate not found: ' + $thumb); exit 2 }",
             "$cert = $cert | Select-Object -First 1",
             "if (-not $cert.HasPrivateKey) { Write-Error ('Certificate has no private key: ' + $thumb); exit 3 }",
-            $"$result = Set-AuthenticodeSignature -FilePath '{pfxPath}' -Certificate $cert -HashAlgorithm SHA256",
-            $"$verify = Get-AuthenticodeSignature -FilePath '{pfxPath}'",
+            $"$result = Set-AuthenticodeSignature -FilePath '{quotedFilePath}' -Certificate $cert -HashAlgorithm SHA256",
+            $"$verify = Get-AuthenticodeSignature -FilePath '{quotedFilePath}'",
             "$signedThumb = ''",
             "if ($verify.SignerCertificate) { $signedThumb = ($verify.SignerCertificate.Thumbprint -replace ' ', '').ToUpperInvariant() }",
             "$expectedThumb = ($thumb -replace ' ', '').ToUpperInvariant()",

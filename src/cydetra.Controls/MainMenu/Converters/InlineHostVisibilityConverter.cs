@@ -30,10 +30,10 @@ namespace cydetra.Controls.MainMenu.Converters
             bool hasChildren = values[3] is bool b1 && b1;
             bool expanded = values[4] is bool b2 && b2;
 
-            bool valid = orient == Orientation.Vertical && pres is VerticalTopLevelPresentation vp && vp == VerticalTopLevelPresentation.Inline;
+            bool isInlinePresentation = orient == Orientation.Vertical && pres is VerticalTopLevelPresentation vp && vp == VerticalTopLevelPresentation.Inline;
             // Only level-0 items show the inline host; PopupIsOpenConverter suppresses their popup
             // in the same case, so exactly one of the two shows a submenu.
-            return (valid && level == 0 && hasChildren && expanded) ? Visibility.Visible : Visibility.Collapsed;
+            return (isInlinePresentation && level == 0 && hasChildren && expanded) ? Visibility.Visible : Visibility.Collapsed;
         }
         public object[] ConvertBack(object value, Type[] targetTypes, object parameter, System.Globalization.CultureInfo culture)
         => targetTypes.Select(_ => Binding.DoNothing).ToArray();

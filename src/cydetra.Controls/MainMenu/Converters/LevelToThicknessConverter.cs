@@ -52,11 +52,11 @@ namespace cydetra.Controls.MainMenu.Converters
             var orient = values.Length > 2 && values[2] is Orientation o ? o : Orientation.Horizontal;
             // Compared by name through ToString, so both the enum value and the string "Inline"
             // match.
-            bool vthInline = (values.Length > 3 && values[3]?.ToString() == nameof(VerticalTopLevelPresentation.Inline));
+            bool isInlinePresentation = (values.Length > 3 && values[3]?.ToString() == nameof(VerticalTopLevelPresentation.Inline));
 
             // Only level-1 items in vertical Inline mode are indented; every other combination
             // gets zero thickness.
-            return (orient == Orientation.Vertical && vthInline && level == 1)
+            return (orient == Orientation.Vertical && isInlinePresentation && level == 1)
                 ? new Thickness(left, 0, 0, 0)
                 : new Thickness(0, 0, 0, 0);
         }

@@ -30,14 +30,14 @@ namespace cydetra.Controls.MainMenu.Converters
 
             // This is the same condition under which InlineHostVisibilityConverter shows the
             // inline host; keep the two in step or the submenu shows twice or not at all.
-            bool vthInline = orient == Orientation.Vertical
+            bool isInlineTopLevel = orient == Orientation.Vertical
                 && pres is VerticalTopLevelPresentation vp
                 && vp == VerticalTopLevelPresentation.Inline
                 && level == 0;
 
-            // VTH Inline L0 → false (Inline presenter handles display)
+            // Inline top-level item → false (Inline presenter handles display)
             // All other items → reflect expansion state
-            return isExpanded && anyAncestorExpanded && !vthInline;
+            return isExpanded && anyAncestorExpanded && !isInlineTopLevel;
         }
         public object[] ConvertBack(object value, Type[] targetTypes, object parameter, System.Globalization.CultureInfo culture)
         => targetTypes.Select(_ => Binding.DoNothing).ToArray();
