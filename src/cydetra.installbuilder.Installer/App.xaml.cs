@@ -1,4 +1,5 @@
 using System.Windows;
+using cydetra.installbuilder.Core.Models;
 
 namespace cydetra.installbuilder.Installer;
 
@@ -10,7 +11,7 @@ public partial class App : Application
     /// </summary>
     protected override void OnStartup(StartupEventArgs e)
     {
-        ShutdownMode = System.Windows.ShutdownMode.OnExplicitShutdown;
+        ShutdownMode = ShutdownMode.OnExplicitShutdown;
 
         var installRequest = ParseInstallRequest(e.Args);
         if (installRequest.IsInstall)
@@ -20,7 +21,7 @@ public partial class App : Application
 
             var window = new MainWindow(installerViewModel);
             MainWindow = window;
-            ShutdownMode = System.Windows.ShutdownMode.OnMainWindowClose;
+            ShutdownMode = ShutdownMode.OnMainWindowClose;
             window.Show();
             // Install starts only after the window is shown, so progress has somewhere to appear.
             installerViewModel.StartInstall();
@@ -51,14 +52,14 @@ public partial class App : Application
                 DataContext = new UninstallViewModel(appName)
             };
             MainWindow = window;
-            ShutdownMode = System.Windows.ShutdownMode.OnMainWindowClose;
+            ShutdownMode = ShutdownMode.OnMainWindowClose;
             window.Show();
         }
         else
         {
             var window = new MainWindow();
             MainWindow = window;
-            ShutdownMode = System.Windows.ShutdownMode.OnMainWindowClose;
+            ShutdownMode = ShutdownMode.OnMainWindowClose;
             window.Show();
         }
     }
@@ -88,9 +89,9 @@ public partial class App : Application
         return args.Any(arg => string.Equals(arg, key, StringComparison.OrdinalIgnoreCase));
     }
 
-    private static cydetra.installbuilder.Core.Models.InstallRequest ParseInstallRequest(string[] args)
+    private static InstallRequest ParseInstallRequest(string[] args)
     {
-        var request = new cydetra.installbuilder.Core.Models.InstallRequest
+        var request = new InstallRequest
         {
             IsInstall = HasArg(args, "/install"),
             AllUsers = HasArg(args, "/allusers"),

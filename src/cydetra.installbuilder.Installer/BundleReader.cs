@@ -14,7 +14,7 @@ namespace cydetra.installbuilder.Installer;
 public static class BundleReader
 {
     private const string Marker = "RSKBNDL1";
-    private static readonly byte[] MarkerBytes = Encoding.ASCII.GetBytes("RSKBNDL1");
+    private static readonly byte[] MarkerBytes = Encoding.ASCII.GetBytes(Marker);
     /// <summary>
     /// 8 marker bytes plus 4 × 8 bytes of lengths = 40.
     /// </summary>

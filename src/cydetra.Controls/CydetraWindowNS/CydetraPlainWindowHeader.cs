@@ -73,7 +73,7 @@ namespace cydetra.Controls.CydetraWindowNS
                 return wnd != null && wnd.ResizeMode != ResizeMode.NoResize;
             });
 
-            ToggleMaximizeCommand = new CydetraPlainWindowHeader.RelayCommand(_ =>
+            ToggleMaximizeCommand = new RelayCommand(_ =>
             {
                 var wnd = TryGetOwningWindow();
                 if (wnd == null) return;
@@ -91,7 +91,7 @@ namespace cydetra.Controls.CydetraWindowNS
                 return wnd != null && wnd.ResizeMode != ResizeMode.NoResize;
             });
 
-            CloseCommand = new CydetraPlainWindowHeader.RelayCommand(_ =>
+            CloseCommand = new RelayCommand(_ =>
             {
                 var wnd = TryGetOwningWindow();
                 if (wnd == null) return;
@@ -194,7 +194,7 @@ namespace cydetra.Controls.CydetraWindowNS
                 if (origSource is Image directImg && directImg.Name == "PART_RightLogo")
                     return;
 
-                var img = FindAncestor<System.Windows.Controls.Image>(origSource);
+                var img = FindAncestor<Image>(origSource);
                 if (img?.Name == "PART_RightLogo")
                     return;
             }

@@ -412,12 +412,10 @@ namespace cydetra.Controls.Input
                     _buffer[i] = '_';
             }
 
-            int inputIndex = 0;
-
             int slotsToFill = Math.Min(raw.Length, inputIndices.Count);
-            for (int j = 0; j < slotsToFill; j++, inputIndex++)
+            for (int j = 0; j < slotsToFill; j++)
             {
-                char ch = raw[inputIndex];
+                char ch = raw[j];
                 int tokenIndex = inputIndices[j];
                 var token = _tokens[tokenIndex];
 

@@ -285,8 +285,7 @@ namespace cydetra.Controls.Input
             }
 
             // Режим клампа — клампим к диапазону
-            var clampedToRange = ClampToRange(raw);
-            result = clampedToRange;
+            result = ClampToRange(raw);
             return true;
         }
 
@@ -334,8 +333,7 @@ namespace cydetra.Controls.Input
             }
 
             _isInternalUpdate = true;
-            var formatted = FormatTextAsTime(Text);
-            Text = formatted;
+            Text = FormatTextAsTime(Text);
 
             UpdateSelectedTimeAndError();
 

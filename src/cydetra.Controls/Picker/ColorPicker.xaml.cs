@@ -494,8 +494,7 @@ public partial class ColorPicker : UserControl
     // Allow digits only for numeric TextBoxes
     private void NumericOnly_PreviewTextInput(object sender, TextCompositionEventArgs e)
     {
-        var text = e.Text;
-        foreach (var ch in text)
+        foreach (var ch in e.Text)
         {
             if (!char.IsDigit(ch))
             {
@@ -552,11 +551,10 @@ public partial class ColorPicker : UserControl
         // Preview border
         if (PART_ColorPreview != null)
         {
-            var color = SelectedColor;
             // A new frozen brush is made on every update, and the same applies to the button
             // background below. Freezing makes the brush immutable, so it cannot be changed in
             // place later.
-            var brush = new SolidColorBrush(color);
+            var brush = new SolidColorBrush(SelectedColor);
             brush.Freeze();
             PART_ColorPreview.Background = brush;
             PART_ColorPreview.Visibility = IsPreviewBorderVisible ? Visibility.Visible : Visibility.Collapsed;

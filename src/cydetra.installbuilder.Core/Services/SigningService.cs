@@ -36,8 +36,6 @@ public sealed class SigningService : ISigningService
         {
             logBuilder.AppendLine($"[SIGN] {filePath}");
 
-            var signedOk = false;
-
             // signtool is tried first; PowerShell runs only if every signtool candidate and store
             // combination fails.
             var signToolResult = await TrySignWithSignToolAsync(thumbprint, filePath, signToolCandidates, cancellationToken).ConfigureAwait(false);
@@ -46,7 +44,7 @@ public sealed class SigningService : ISigningService
                 logBuilder.AppendLine(signToolResult.Log);
             }
 
-            signedOk = signToolResult.Succeeded;
+            var signedOk = signToolResult.Succeeded;
             if (!signedOk)
             {
                 var shellResult = await TrySignWithPowerShellAsync(thumbprint, filePath, cancellationToken).ConfigureAwait(false);
