@@ -41,7 +41,7 @@ namespace cydetra.Controls.CydetraWindowNS
         public static readonly DependencyProperty CloseToolTipProperty = DependencyProperty.Register("CloseToolTip", typeof(string), typeof(CydetraPlainWindowHeader), new PropertyMetadata("Schließen"));
         public static readonly DependencyProperty MaximizeGlyphProperty = DependencyProperty.Register("MaximizeGlyph", typeof(string), typeof(CydetraPlainWindowHeader), new PropertyMetadata("▢"));
 
-        // Neu: steuern Sichtbarkeit für Min/Max
+        // steuern Sichtbarkeit für Min/Max
         public static readonly DependencyProperty MinimizeButtonVisibilityProperty = DependencyProperty.Register("MinimizeButtonVisibility", typeof(Visibility), typeof(CydetraPlainWindowHeader), new PropertyMetadata(Visibility.Visible));
         public static readonly DependencyProperty MaximizeButtonVisibilityProperty = DependencyProperty.Register("MaximizeButtonVisibility", typeof(Visibility), typeof(CydetraPlainWindowHeader), new PropertyMetadata(Visibility.Visible));
         public static readonly DependencyProperty MinimizeCommandProperty = DependencyProperty.Register("MinimizeCommand", typeof(ICommand), typeof(CydetraPlainWindowHeader), new PropertyMetadata(null));
